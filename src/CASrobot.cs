@@ -757,6 +757,42 @@ namespace ZALDETOR
         //---------------
         // sensor handling
         //---------------
+        private Boolean m_sensorChanging = false;
+        private void OnSensorPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName != "Value" || m_sensorChanging)
+                return;
+
+            m_sensorChanging = true;
+            try
+            {
+                if ((sender as IProperty).Name == CASdefines.sensorName)
+                {
+                    // copy the values of the chosen sensor
+                    UpdateSensor();
+                }
+                else
+                {
+                    // show <custom> when the values no longer match the chosen sensor
+                    SensorParams chosen = ZALDETOR.SensorParams.Default();
+                    CASsensor sensor = SSMPlugin.Sensors().FirstOrDefault(s => s.Name == SensorName);
+                    if (sensor != null)
+                        chosen = sensor.SensorParams;
+                    SensorParams current = SensorParams;
+                    if ((sensor != null || SensorName == "<default>") &&
+                        (Math.Abs(chosen.C - current.C) > 1e-9 || Math.Abs(chosen.Z_S - current.Z_S) > 1e-9 || Math.Abs(chosen.T_R - current.T_R) > 1e-9))
+                    {
+                        (m_component.GetProperty(CASdefines.sensorName) as IProperty<string>).Value = "<custom>";
+                    }
+                }
+            }
+            finally
+            {
+                m_sensorChanging = false;
+            }
+
+            SSMPlugin.SSMNeedsUpdate = true;
+        }
         public void UpdateAllowedSensorNames(Boolean updateValue)
         {
             IProperty<string> propertySensorName = m_component.GetProperty(CASdefines.sensorName) as IProperty<string>;

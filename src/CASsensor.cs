@@ -153,6 +153,28 @@ namespace ZALDETOR
       IZS.Order = 20;
       ITR.Order = 30;
     }
+
+    private void OnSensorPropertyChanged(object sender, PropertyChangedEventArgs e)
+    {
+      if (e.PropertyName != "Value")
+        return;
+
+      // a renamed sensor stays the choice of the robots that had chosen it
+      foreach (CASrobot robot in SSMPlugin.Robots())
+      {
+        if (robot.SensorName == m_name)
+        {
+          robot.UpdateSensor(Name);
+        }
+      }
+      m_name = Name;
+
+      // refresh the sensor lists and the values of the robots that chose a sensor
+      foreach (CASrobot robot in SSMPlugin.Robots())
+      {
+        robot.UpdateAllowedSensorNames(true);
+      }
+    }
     #endregion
 
     #region Serialization

@@ -263,7 +263,7 @@ namespace ZALDETOR
           if (Mode == MonitoringMode.MODE_UNDEFINED)
             lineSet.Material = IoC.Get<IApplication>().FindMaterial("orange", false);
           else
-          if (State == MonitoringState.STATE_IN_SPACE)
+          if (State == MonitoringState.STATE_OK)
             lineSet.Material = IoC.Get<IApplication>().FindMaterial("blue", false);
           else
             lineSet.Material = IoC.Get<IApplication>().FindMaterial("red", false);
@@ -284,7 +284,7 @@ namespace ZALDETOR
               if (Mode == MonitoringMode.MODE_UNDEFINED)
                 lineSet.Material = IoC.Get<IApplication>().FindMaterial("transp_orange", false);
               else
-              if (State == MonitoringState.STATE_IN_SPACE)
+              if (State == MonitoringState.STATE_OK)
                 lineSet.Material = IoC.Get<IApplication>().FindMaterial("transp_blue", false);
               else
                 lineSet.Material = IoC.Get<IApplication>().FindMaterial("transp_red", false);
