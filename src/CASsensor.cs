@@ -160,14 +160,17 @@ namespace ZALDETOR
         return;
 
       // a renamed sensor stays the choice of the robots that had chosen it
-      foreach (CASrobot robot in SSMPlugin.Robots())
+      if (m_name != Name)
       {
-        if (robot.SensorName == m_name)
+        foreach (CASrobot robot in SSMPlugin.Robots())
         {
-          robot.UpdateSensor(Name);
+          if (robot.SensorName == m_name)
+          {
+            robot.UpdateSensor(Name);
+          }
         }
+        m_name = Name;
       }
-      m_name = Name;
 
       // refresh the sensor lists and the values of the robots that chose a sensor
       foreach (CASrobot robot in SSMPlugin.Robots())
