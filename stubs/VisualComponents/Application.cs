@@ -120,15 +120,10 @@ namespace VisualComponents.Create3D
     public ISimulation Simulation { get; } = new Simulation();
     public Uri LayoutUri { get; set; }
 
+    /// <summary>The named material; the plug-in only looks up (second argument false).</summary>
     public IMaterial FindMaterial(string name, bool createIfMissing)
     {
-      IMaterial material = m_materials.FirstOrDefault(m => m.Name == name);
-      if (material == null && createIfMissing)
-      {
-        material = new Material(name);
-        m_materials.Add(material);
-      }
-      return material;
+      return m_materials.FirstOrDefault(m => m.Name == name);
     }
   }
 }
