@@ -458,6 +458,8 @@ namespace ZALDETOR
 
                 // create robot
                 SSM.CreateRobot(RobotName, RobotType, urdf);
+                SSMParams ssmParams = SSMPlugin.GetSSMParams();
+                SSM.SetParams(RobotName, ref ssmParams);
                 SSMPlugin.AppendMessage("SSM initialized for robot " + RobotName + " of type " + RobotType);
             }
 

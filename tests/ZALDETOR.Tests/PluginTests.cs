@@ -201,6 +201,9 @@ namespace ZALDETOR.Tests
                     faster.v_human = 2.6;
                     SSMPlugin.SetSSMParams(faster);
                     Assert.Equal(radius + 100.0, host.ContourRadius(CASdefines.safetyContourSensor), 0); // 1 m/s more during T_R = 0.1 s
+                    host.Set(host.Robot, CASdefines.ssmActive, false);
+                    host.Set(host.Robot, CASdefines.ssmActive, true); // switched on after the change
+                    Assert.Equal(radius + 100.0, host.ContourRadius(CASdefines.safetyContourSensor), 0);
                 }
                 finally
                 {
