@@ -173,10 +173,7 @@ namespace ZALDETOR
       }
 
       // refresh the sensor lists and the values of the robots that chose a sensor
-      foreach (CASrobot robot in SSMPlugin.Robots())
-      {
-        robot.UpdateAllowedSensorNames(true);
-      }
+      SSMPlugin.UpdateAllowedSensorNames();
     }
     #endregion
 

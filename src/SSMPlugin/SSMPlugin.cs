@@ -179,7 +179,7 @@ namespace ZALDETOR
                 UpdateAllowedSensorNames();
         }
 
-        private static void UpdateAllowedSensorNames()
+        public static void UpdateAllowedSensorNames()
         {
             foreach (CASrobot robot in Robots())
                 robot.UpdateAllowedSensorNames(true);
