@@ -4,6 +4,8 @@ using System.Linq;
 using System.Windows;
 using System.ComponentModel;
 using System.IO;
+using System.Globalization;
+using System.Security;
 
 using Caliburn.Micro;
 using VisualComponents.Create3D;
@@ -21,6 +23,7 @@ namespace ZALDETOR
         private IProperty<string> m_bc;
         private double m_maxPayload;
         private double m_maxExtension;
+        private string m_name;
 
         // temporary data
         public Boolean SimulationIsRunning { get; set; }
@@ -185,6 +188,7 @@ namespace ZALDETOR
             // get name property
             IProperty<string> propertyName = m_component.GetProperty("Name") as IProperty<string>;
             (propertyName as INotifyPropertyChanged).PropertyChanged += NamePropertyChanged;
+            m_name = propertyName.Value;
 
             // safety enabled property
             IProperty<bool> propertySSM = m_component.GetProperty(CASdefines.ssmActive) as IProperty<bool>;
@@ -373,7 +377,7 @@ namespace ZALDETOR
             }
             propertyPayload.SetQuantity("Mass");
             propertyPayload.AllowedMinimum = 0;
-            propertyPayload.AllowedMaximum = MaxPayload;
+            propertyPayload.AllowedMaximum = MaxPayload * 1000.0; // kg to g
             propertyPayload.SetUnitMagnitude(1000);
             (propertyPayload as INotifyPropertyChanged).PropertyChanged += PayloadPropertyChanged;
             (propertyPayload as IComponentProperty).IsEditableWhenConnected = propertySSM.Value && !propertyPayloadAuto.Value;
@@ -467,6 +471,7 @@ namespace ZALDETOR
             SSM.SetRobotPose(RobotName, m_component.TransformationInWorld);
 
             // register transformation change
+            m_component.TransformationChanged -= PoseChanged;
             m_component.TransformationChanged += PoseChanged;
 
             // apply braking characteristics
@@ -484,9 +489,11 @@ namespace ZALDETOR
             if (tool != null && tool.Node != null)
             {
                 // add handler for potential changes of payload
+                tool.Node.ChildAdded -= PayloadAdded;
                 tool.Node.ChildAdded += PayloadAdded;
                 foreach (ISimNode node in tool.Node.Children)
                 {
+                    node.ParentChanged -= PayloadRemoved;
                     node.ParentChanged += PayloadRemoved;
                 }
             }
@@ -639,7 +646,8 @@ namespace ZALDETOR
             if (e.PropertyName != "Value")
                 return;
 
-            SSM.RemoveRobot(RobotName);
+            SSM.RemoveRobot(m_name);
+            m_name = RobotName;
             if (SSMActive)
                 InitializeSSM();
         }
@@ -1399,9 +1407,9 @@ namespace ZALDETOR
 
             // ssm config
             xml += indentation + "  <type>" + RobotType + "</type>\n";
-            xml += indentation + "  <name>" + RobotName + "</name>\n";
-            xml += indentation + "  <maxPayload>" + MaxPayload.ToString() + "</maxPayload>\n";
-            xml += indentation + "  <maxExtension>" + (MaxExtension / 1000.0).ToString() + "</maxExtension>\n"; // mm to m
+            xml += indentation + "  <name>" + SecurityElement.Escape(RobotName) + "</name>\n";
+            xml += indentation + "  <maxPayload>" + MaxPayload.ToString(CultureInfo.InvariantCulture) + "</maxPayload>\n";
+            xml += indentation + "  <maxExtension>" + (MaxExtension / 1000.0).ToString(CultureInfo.InvariantCulture) + "</maxExtension>\n"; // mm to m
             xml += SensorParams.ToXml(indentation + "  ");
             xml += indentation + "  <urdf>\n";
             xml += m_urdf.Value;
@@ -1415,12 +1423,12 @@ namespace ZALDETOR
             Vector3 robotPoseRPW = robotPoseMatrix.GetWPR() * Math.PI / 180.0; // deg to rad
             Vector3 robotPosP = robotPoseMatrix.GetP() / 1000.0; // mm to m
             xml += indentation + "  <pose>\n";
-            xml += indentation + "    <x>" + robotPosP.X.ToString() + "</x>\n";
-            xml += indentation + "    <y>" + robotPosP.Y.ToString() + "</y>\n";
-            xml += indentation + "    <z>" + robotPosP.Z.ToString() + "</z>\n";
-            xml += indentation + "    <rx>" + robotPoseRPW.X.ToString() + "</rx>\n";
-            xml += indentation + "    <ry>" + robotPoseRPW.Y.ToString() + "</ry>\n";
-            xml += indentation + "    <rz>" + robotPoseRPW.Z.ToString() + "</rz>\n";
+            xml += indentation + "    <x>" + robotPosP.X.ToString(CultureInfo.InvariantCulture) + "</x>\n";
+            xml += indentation + "    <y>" + robotPosP.Y.ToString(CultureInfo.InvariantCulture) + "</y>\n";
+            xml += indentation + "    <z>" + robotPosP.Z.ToString(CultureInfo.InvariantCulture) + "</z>\n";
+            xml += indentation + "    <rx>" + robotPoseRPW.X.ToString(CultureInfo.InvariantCulture) + "</rx>\n";
+            xml += indentation + "    <ry>" + robotPoseRPW.Y.ToString(CultureInfo.InvariantCulture) + "</ry>\n";
+            xml += indentation + "    <rz>" + robotPoseRPW.Z.ToString(CultureInfo.InvariantCulture) + "</rz>\n";
             xml += indentation + "  </pose>\n";
 
             // projection plane
@@ -1431,12 +1439,12 @@ namespace ZALDETOR
                 Vector3 zaldetorRootPlaneRPW = zaldetorRootPlaneMatrix.GetWPR() * Math.PI / 180.0; // deg to rad
                 Vector3 zaldetorRootPlanePosP = zaldetorRootPlaneMatrix.GetP() / 1000.0; // mm to m
                 xml += indentation + "  <projectionPlane>\n";
-                xml += indentation + "     <x>" + zaldetorRootPlanePosP.X.ToString() + "</x>\n";
-                xml += indentation + "     <y>" + zaldetorRootPlanePosP.Y.ToString() + "</y>\n";
-                xml += indentation + "     <z>" + zaldetorRootPlanePosP.Z.ToString() + "</z>\n";
-                xml += indentation + "     <rx>" + zaldetorRootPlaneRPW.X.ToString() + "</rx>\n";
-                xml += indentation + "     <ry>" + zaldetorRootPlaneRPW.Y.ToString() + "</ry>\n";
-                xml += indentation + "     <rz>" + zaldetorRootPlaneRPW.Z.ToString() + "</rz>\n";
+                xml += indentation + "     <x>" + zaldetorRootPlanePosP.X.ToString(CultureInfo.InvariantCulture) + "</x>\n";
+                xml += indentation + "     <y>" + zaldetorRootPlanePosP.Y.ToString(CultureInfo.InvariantCulture) + "</y>\n";
+                xml += indentation + "     <z>" + zaldetorRootPlanePosP.Z.ToString(CultureInfo.InvariantCulture) + "</z>\n";
+                xml += indentation + "     <rx>" + zaldetorRootPlaneRPW.X.ToString(CultureInfo.InvariantCulture) + "</rx>\n";
+                xml += indentation + "     <ry>" + zaldetorRootPlaneRPW.Y.ToString(CultureInfo.InvariantCulture) + "</ry>\n";
+                xml += indentation + "     <rz>" + zaldetorRootPlaneRPW.Z.ToString(CultureInfo.InvariantCulture) + "</rz>\n";
                 xml += indentation + "  </projectionPlane>\n";
             }
 
@@ -1462,7 +1470,7 @@ namespace ZALDETOR
                     double mass = GetMass(child.Component, false);
                     if (mass > 0.0)
                     {
-                        xml += indentation + "    <mass>" + (mass / 1000.0).ToString() + "</mass>\n";
+                        xml += indentation + "    <mass>" + (mass / 1000.0).ToString(CultureInfo.InvariantCulture) + "</mass>\n";
                     }
 
                     xml += indentation + "    </tool>\n";
@@ -1477,9 +1485,9 @@ namespace ZALDETOR
                 foreach (JointState jointState in m_lastJointStates)
                 {
                     xml += indentation + "    <joint>\n";
-                    xml += indentation + "      <name>" + jointState.name + "</name>\n";
-                    xml += indentation + "      <position>" + (jointState.position * Math.PI / 180.0).ToString() + "</position>\n";
-                    xml += indentation + "      <velocity>" + (jointState.velocity * Math.PI / 180.0).ToString() + "</velocity>\n";
+                    xml += indentation + "      <name>" + SecurityElement.Escape(jointState.name) + "</name>\n";
+                    xml += indentation + "      <position>" + (jointState.position * Math.PI / 180.0).ToString(CultureInfo.InvariantCulture) + "</position>\n";
+                    xml += indentation + "      <velocity>" + (jointState.velocity * Math.PI / 180.0).ToString(CultureInfo.InvariantCulture) + "</velocity>\n";
                     xml += indentation + "    </joint>\n";
                 }
                 xml += indentation + "  </joints>\n";

@@ -183,7 +183,7 @@ namespace ZALDETOR
       SensorParams p = SensorParams;
       string xml = "";
       xml += indentation + "<sensor>\n";
-      xml += indentation + "  <name>" + Name + "</name>\n";
+      xml += indentation + "  <name>" + System.Security.SecurityElement.Escape(Name) + "</name>\n";
       xml += p.ToXml(indentation + "  ");
       xml += indentation + "</sensor>\n";
       return xml;

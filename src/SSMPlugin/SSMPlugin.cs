@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
@@ -127,10 +128,10 @@ namespace ZALDETOR
             string xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n";
             xml += "<zaldetor>\n";
             xml += "  <settings>\n";
-            xml += "    <v_human>" + m_ssmParams.v_human.ToString() + "</v_human>\n";
-            xml += "    <bcCoefficient>" + m_ssmParams.bcCoefficient.ToString() + "</bcCoefficient>\n";
-            xml += "    <samplingAngle>" + m_ssmParams.samplingAngle.ToString() + "</samplingAngle>\n";
-            xml += "    <precision>" + m_ssmParams.precision.ToString() + "</precision>\n";
+            xml += "    <v_human>" + m_ssmParams.v_human.ToString(CultureInfo.InvariantCulture) + "</v_human>\n";
+            xml += "    <bcCoefficient>" + m_ssmParams.bcCoefficient.ToString(CultureInfo.InvariantCulture) + "</bcCoefficient>\n";
+            xml += "    <samplingAngle>" + m_ssmParams.samplingAngle.ToString(CultureInfo.InvariantCulture) + "</samplingAngle>\n";
+            xml += "    <precision>" + m_ssmParams.precision.ToString(CultureInfo.InvariantCulture) + "</precision>\n";
             xml += "    <resolution2D>" + m_ssmParams.resolution2D.ToString() + "</resolution2D>\n";
             xml += "    <resolution3D>" + m_ssmParams.resolution3D.ToString() + "</resolution3D>\n";
             xml += "  </settings>\n";

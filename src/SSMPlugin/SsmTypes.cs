@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.InteropServices;
 
 namespace ZALDETOR
@@ -24,9 +25,9 @@ namespace ZALDETOR
         public string ToXml(string indentation = "")
         {
             string xml = "";
-            xml += indentation + "<C>" + C.ToString() + "</C>\n";
-            xml += indentation + "<Z_S>" + Z_S.ToString() + "</Z_S>\n";
-            xml += indentation + "<T_R>" + T_R.ToString() + "</T_R>\n";
+            xml += indentation + "<C>" + C.ToString(CultureInfo.InvariantCulture) + "</C>\n";
+            xml += indentation + "<Z_S>" + Z_S.ToString(CultureInfo.InvariantCulture) + "</Z_S>\n";
+            xml += indentation + "<T_R>" + T_R.ToString(CultureInfo.InvariantCulture) + "</T_R>\n";
             return xml;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -11,6 +12,21 @@ namespace ZALDETOR.Tests
     public class PluginTests
     {
         private const double ToolExtent = 165.83; // corner (150, 50, 50) of the gripper, mm
+
+        /// <summary>Runs the action as on a system whose regional settings use a decimal comma.</summary>
+        private static void WithDecimalComma(Action action)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
 
         [Fact]
         public void StartWrapsTheComponentsPresentAndAddedAndLetsRemovedOnesGo()
@@ -52,9 +68,13 @@ namespace ZALDETOR.Tests
                     Assert.Same(host.Node("ZALDETOR"), host.Node(name).Parent);
                 Assert.Equal(1200.0 + ToolExtent, host.ContourRadius(CASdefines.safetyContour), 0);
 
+                host.Robot.Name = "Robot 2"; // renamed while on: SSM holds it under the new name only
+                Assert.False(SSM.ExistsRobot("Robot"));
+                Assert.True(SSM.ExistsRobot("Robot 2"));
+
                 host.Set(host.Robot, CASdefines.ssmActive, false);
                 Assert.Null(host.Node("ZALDETOR"));
-                Assert.False(SSM.ExistsRobot("Robot"));
+                Assert.False(SSM.ExistsRobot("Robot 2"));
             }
         }
 
@@ -99,6 +119,7 @@ namespace ZALDETOR.Tests
                     var property = (IComponentProperty)host.Robot.GetProperty(name);
                     Assert.False(property.IsEditableWhenConnected || property.IsEditableWhenDisconnected || property.IsEditableDuringSimulation);
                 }
+                Assert.Equal(10000.0, ((IProperty<double>)host.Robot.GetProperty(CASdefines.payload)).AllowedMaximum); // 10 kg in g
                 var robotParams = (RobotParams)typeof(CASrobot).GetField("m_robotParams", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.CASrobot);
                 Assert.Equal(50, robotParams.pay);
 
@@ -216,12 +237,15 @@ namespace ZALDETOR.Tests
         public void ExportWritesSettingsRobotSensorAndVolumeAsOneXmlDocument()
         {
             string file = Path.GetTempFileName();
-            using (var host = new Host())
+            WithDecimalComma(() =>
             {
-                host.Set(host.Robot, CASdefines.ssmActive, true);
-                host.Set(host.Volume, CASdefines.monitoringVolumeSize, new Vector3(1000, 1000, 1000));
-                SSMPlugin.Instance.ExportScene(file);
-            }
+                using (var host = new Host())
+                {
+                    host.Set(host.Robot, CASdefines.ssmActive, true);
+                    host.Set(host.Volume, CASdefines.monitoringVolumeSize, new Vector3(1000, 1000, 1000));
+                    SSMPlugin.Instance.ExportScene(file);
+                }
+            });
             XElement scene = XDocument.Load(file).Root;
             File.Delete(file);
 
@@ -241,7 +265,9 @@ namespace ZALDETOR.Tests
             using (var host = new Host())
             {
                 host.Joints[0].Value = 30.0;
-                XElement urdf = XElement.Parse(host.CASrobot.CreateURDF());
+                host.Robot.AddChild("Cable1", false); // no joint, though its name ends as J1's does
+                XElement urdf = null;
+                WithDecimalComma(() => urdf = XElement.Parse(host.CASrobot.CreateURDF()));
 
                 Assert.Equal("1200", urdf.Element("maxExtension").Value);
                 Assert.Equal(new[] { "Robot", "J1", "J2", "J3", "J4", "J5", "J6" }, urdf.Elements("link").Select(l => l.Attribute("name").Value));
@@ -254,12 +280,15 @@ namespace ZALDETOR.Tests
             }
 
             // a stored URDF gives the maximum payload and extension
-            using (var host = new Host(layout => layout.Robot.CreateProperty(typeof(string), PropertyConstraintType.None, CASdefines.urdf).Value =
-                "<robot name='ZR-6'>\n    <maxPayload>7.5</maxPayload>\n    <maxExtension>900</maxExtension>\n</robot>\n"))
+            WithDecimalComma(() =>
             {
-                Assert.Equal(7.5, host.CASrobot.MaxPayload);
-                Assert.Equal(900.0, host.CASrobot.MaxExtension);
-            }
+                using (var host = new Host(layout => layout.Robot.CreateProperty(typeof(string), PropertyConstraintType.None, CASdefines.urdf).Value =
+                    "<robot name='ZR-6'>\n    <maxPayload>7.5</maxPayload>\n    <maxExtension>900</maxExtension>\n</robot>\n"))
+                {
+                    Assert.Equal(7.5, host.CASrobot.MaxPayload);
+                    Assert.Equal(900.0, host.CASrobot.MaxExtension);
+                }
+            });
         }
     }
 }

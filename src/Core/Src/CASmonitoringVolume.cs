@@ -384,7 +384,7 @@ namespace ZALDETOR
 
       string content = "";
       content += indentation + "<monitoringVolume>\n";
-      content += indentation + "  <name>" + Component.Name + "</name>\n";
+      content += indentation + "  <name>" + System.Security.SecurityElement.Escape(Component.Name) + "</name>\n";
       content += indentation + "  <mode>" + ModeString + "</mode>\n";
       content += indentation + "  <points>\n";
       foreach (var point in pointsOfVolumeInMetres)

@@ -93,8 +93,11 @@ namespace ZALDETOR.Dialogs {
 
             public string DistanceUnit {
                 get {
-                    var item = BC.JointData.Find(x => x.JointName == JointName);
-                    if(item != null) {
+                    var i = BC.JointData.FindIndex(x => x.JointName == JointName);
+                    while(i > 0 && !BC.JointData[i].Enabled)
+                        i--;
+                    if(i >= 0) {
+                        var item = BC.JointData[i];
                         switch(item.JointType) {
                             case JointType.CartesianX:
                             case JointType.CartesianY:

@@ -40,7 +40,8 @@ namespace ZALDETOR.Ribbon
                     SSMParams p_ssmParams = SSMPlugin.GetSSMParams();
 
                     // value is a string and needs to be converted into a number
-                    double.TryParse(value.ToString(), out double tmp);
+                    if (!double.TryParse(value.ToString(), out double tmp))
+                        return;
 
                     if (tmp != p_ssmParams.bcCoefficient)
                     {

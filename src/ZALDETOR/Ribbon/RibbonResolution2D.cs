@@ -39,7 +39,8 @@ namespace ZALDETOR.Ribbon
                     SSMParams p_ssmParams = SSMPlugin.GetSSMParams();
                 
                     // value is a string and needs to be converted into an integer
-                    int.TryParse(value.ToString(), out int tmp);
+                    if (!int.TryParse(value.ToString(), out int tmp))
+                        return;
 
                     if (tmp != p_ssmParams.resolution2D)
                     {

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Security;
 using VisualComponents.Create3D;
 
 namespace ZALDETOR
@@ -55,9 +57,9 @@ namespace ZALDETOR
         /// <returns>string</returns>
         public string str()
         {
-            string s  = "<robot name='" + this.m_name + "'>\n";
-            s += "    <maxPayload>" + this.m_maxPayload.ToString() + "</maxPayload>\n";
-            s += "    <maxExtension>" + this.m_maxExtension.ToString() + "</maxExtension>\n";
+            string s  = "<robot name='" + SecurityElement.Escape(this.m_name) + "'>\n";
+            s += "    <maxPayload>" + this.m_maxPayload.ToString(Inv) + "</maxPayload>\n";
+            s += "    <maxExtension>" + this.m_maxExtension.ToString(Inv) + "</maxExtension>\n";
 
             s += this.m_string;
             s += "</robot>\n";
@@ -106,16 +108,16 @@ namespace ZALDETOR
             }
             List<IBoundBox> boundingBoxes = this.getBoundingBoxes(node, node.TransformationInWorld, RecursionDepth);
 
-            this.m_string += "    <link name='" + node.Name + "'>\n";
+            this.m_string += "    <link name='" + SecurityElement.Escape(node.Name) + "'>\n";
 
             if (visual)
             {
                 foreach (IBoundBox bb in boundingBoxes)
                 {
                     this.m_string += "        <visual>\n";
-                    this.m_string += "            <origin xyz='" + (bb.Center.X / 1000.0).ToString() + " " + (bb.Center.Y / 1000.0).ToString() + " " + (bb.Center.Z / 1000.0).ToString() + "' rpy='0 0 0'/>\n";
+                    this.m_string += "            <origin xyz='" + (bb.Center.X / 1000.0).ToString(Inv) + " " + (bb.Center.Y / 1000.0).ToString(Inv) + " " + (bb.Center.Z / 1000.0).ToString(Inv) + "' rpy='0 0 0'/>\n";
                     this.m_string += "            <geometry>\n";
-                    this.m_string += "                <box size='" + (2.0 * bb.HalfDiagonal.X / 1000.0).ToString() + " " + (2.0 * bb.HalfDiagonal.Y / 1000.0).ToString() + " " + (2.0 * bb.HalfDiagonal.Z / 1000.0).ToString() + "'/>\n";
+                    this.m_string += "                <box size='" + (2.0 * bb.HalfDiagonal.X / 1000.0).ToString(Inv) + " " + (2.0 * bb.HalfDiagonal.Y / 1000.0).ToString(Inv) + " " + (2.0 * bb.HalfDiagonal.Z / 1000.0).ToString(Inv) + "'/>\n";
                     this.m_string += "            </geometry>\n";
                     this.m_string += "        </visual>\n";
                 }                
@@ -126,9 +128,9 @@ namespace ZALDETOR
                 foreach (IBoundBox bb in boundingBoxes)
                 {
                     this.m_string += "        <collision>\n";
-                    this.m_string += "            <origin xyz='" + (bb.Center.X / 1000.0).ToString() + " " + (bb.Center.Y / 1000.0).ToString() + " " + (bb.Center.Z / 1000.0).ToString() + "' rpy='0 0 0'/>\n";
+                    this.m_string += "            <origin xyz='" + (bb.Center.X / 1000.0).ToString(Inv) + " " + (bb.Center.Y / 1000.0).ToString(Inv) + " " + (bb.Center.Z / 1000.0).ToString(Inv) + "' rpy='0 0 0'/>\n";
                     this.m_string += "            <geometry>\n";
-                    this.m_string += "                <box size='" + (2.0 * bb.HalfDiagonal.X / 1000.0).ToString() + " " + (2.0 * bb.HalfDiagonal.Y / 1000.0).ToString() + " " + (2.0 * bb.HalfDiagonal.Z / 1000.0).ToString() + "'/>\n";
+                    this.m_string += "                <box size='" + (2.0 * bb.HalfDiagonal.X / 1000.0).ToString(Inv) + " " + (2.0 * bb.HalfDiagonal.Y / 1000.0).ToString(Inv) + " " + (2.0 * bb.HalfDiagonal.Z / 1000.0).ToString(Inv) + "'/>\n";
                     this.m_string += "            </geometry>\n";
                     this.m_string += "        </collision>\n";
                 }
@@ -141,7 +143,7 @@ namespace ZALDETOR
                 {
                     foreach (Vector3 point in bb.GetCornerPoints())
                     {
-                        this.m_string += "            <point>" + (point.X / 1000.0).ToString() + " " + (point.Y / 1000.0).ToString() + " " + (point.Z / 1000.0).ToString() + "</point>\n";
+                        this.m_string += "            <point>" + (point.X / 1000.0).ToString(Inv) + " " + (point.Y / 1000.0).ToString(Inv) + " " + (point.Z / 1000.0).ToString(Inv) + "</point>\n";
                     }
                 }
                 this.m_string += "            <radius>0.0</radius>\n";
@@ -248,8 +250,8 @@ namespace ZALDETOR
                     }
                 }
 
-                // Try the last character match.
-                if (joint == null)
+                // Try the last character match for a node with a degree of freedom.
+                if (joint == null && node.Dof != null)
                 {
                     foreach (IJoint j in node.Component.GetRobot().RobotController.Joints)
                     {
@@ -361,7 +363,7 @@ namespace ZALDETOR
                             origin *= m;
                         }
 
-                        this.m_string += this.createRotationalJoint(joint.Name, node.Parent.Name, node.Name, origin, axis, joint.MinValue, joint.MaxValue, joint.MaxSpeed, 0, 0, 0);
+                        this.m_string += this.createRotationalJoint(SecurityElement.Escape(joint.Name), SecurityElement.Escape(node.Parent.Name), SecurityElement.Escape(node.Name), origin, axis, joint.MinValue, joint.MaxValue, joint.MaxSpeed, 0, 0, 0);
                         break;
                     }
                 case JointType.Translational:
@@ -439,14 +441,14 @@ namespace ZALDETOR
                             origin *= m;
                         }
 
-                        this.m_string += this.createTranslationalJoint(joint.Name, node.Parent.Name, node.Name, origin, axis, joint.MinValue, joint.MaxValue, joint.MaxSpeed, 0, 0, 0);
+                        this.m_string += this.createTranslationalJoint(SecurityElement.Escape(joint.Name), SecurityElement.Escape(node.Parent.Name), SecurityElement.Escape(node.Name), origin, axis, joint.MinValue, joint.MaxValue, joint.MaxSpeed, 0, 0, 0);
                         break;
                     }
 
                 // Create fixed joints for all other types for now
                 default:
                 {
-                    this.m_string += this.createFixedJoint(joint.Name, node.Parent.Name, node.Name, origin);
+                    this.m_string += this.createFixedJoint(SecurityElement.Escape(joint.Name), SecurityElement.Escape(node.Parent.Name), SecurityElement.Escape(node.Name), origin);
                     break;
                 }
             }
@@ -475,10 +477,10 @@ namespace ZALDETOR
             return "    <joint name='" + name + "' type='revolute'>\n" +
                 "        <parent link='" + parent + "'/>\n" +
                 "        <child link='" + child + "'/>\n" +
-                "        <origin xyz='" + (xyz.X / 1000.0).ToString() + " " + (xyz.Y / 1000.0).ToString() + " " + (xyz.Z / 1000.0).ToString() + "' rpy = '" + CAShelper.Deg2Rad(wpr.X) + " " + CAShelper.Deg2Rad(wpr.Y) + " " + CAShelper.Deg2Rad(wpr.Z) + "'/>\n" +
-                "        <axis xyz='" + axis.X.ToString() + " " + axis.Y.ToString() + " " + axis.Z.ToString() + "'/>\n" +
-                "        <limit lower='" + CAShelper.Deg2Rad(minLimit) + "' upper='" + CAShelper.Deg2Rad(maxLimit) + "' effort='" + effort.ToString() + "' velocity='" + CAShelper.Deg2Rad(maxSpeed) + "'/>\n" +
-                "        <dynamics damping='" + damping.ToString() + "' friction='" + friction.ToString() + "'/>\n" +
+                "        <origin xyz='" + (xyz.X / 1000.0).ToString(Inv) + " " + (xyz.Y / 1000.0).ToString(Inv) + " " + (xyz.Z / 1000.0).ToString(Inv) + "' rpy = '" + CAShelper.Deg2Rad(wpr.X).ToString(Inv) + " " + CAShelper.Deg2Rad(wpr.Y).ToString(Inv) + " " + CAShelper.Deg2Rad(wpr.Z).ToString(Inv) + "'/>\n" +
+                "        <axis xyz='" + axis.X.ToString(Inv) + " " + axis.Y.ToString(Inv) + " " + axis.Z.ToString(Inv) + "'/>\n" +
+                "        <limit lower='" + CAShelper.Deg2Rad(minLimit).ToString(Inv) + "' upper='" + CAShelper.Deg2Rad(maxLimit).ToString(Inv) + "' effort='" + effort.ToString(Inv) + "' velocity='" + CAShelper.Deg2Rad(maxSpeed).ToString(Inv) + "'/>\n" +
+                "        <dynamics damping='" + damping.ToString(Inv) + "' friction='" + friction.ToString(Inv) + "'/>\n" +
                 "    </joint>\n";
         }
 
@@ -505,10 +507,10 @@ namespace ZALDETOR
             return "    <joint name='" + name + "' type='prismatic'>\n" +
                 "        <parent link='" + parent + "'/>\n" +
                 "        <child link='" + child + "'/>\n" +
-                "        <origin xyz='" + (xyz.X / 1000.0).ToString() + " " + (xyz.Y / 1000.0).ToString() + " " + (xyz.Z / 1000.0).ToString() + "' rpy = '" + CAShelper.Deg2Rad(wpr.X) + " " + CAShelper.Deg2Rad(wpr.Y) + " " + CAShelper.Deg2Rad(wpr.Z) + "'/>\n" +
-                "        <axis xyz='" + axis.X.ToString() + " " + axis.Y.ToString() + " " + axis.Z.ToString() + "'/>\n" +
-                "        <limit lower='" + (minLimit / 1000.0) + "' upper='" + (maxLimit / 1000.0) + "' effort='" + effort.ToString() + "' velocity='" + (maxSpeed / 1000.0).ToString() + "'/>\n" +
-                "        <dynamics damping='" + damping.ToString() + "' friction='" + friction.ToString() + "'/>\n" +
+                "        <origin xyz='" + (xyz.X / 1000.0).ToString(Inv) + " " + (xyz.Y / 1000.0).ToString(Inv) + " " + (xyz.Z / 1000.0).ToString(Inv) + "' rpy = '" + CAShelper.Deg2Rad(wpr.X).ToString(Inv) + " " + CAShelper.Deg2Rad(wpr.Y).ToString(Inv) + " " + CAShelper.Deg2Rad(wpr.Z).ToString(Inv) + "'/>\n" +
+                "        <axis xyz='" + axis.X.ToString(Inv) + " " + axis.Y.ToString(Inv) + " " + axis.Z.ToString(Inv) + "'/>\n" +
+                "        <limit lower='" + (minLimit / 1000.0).ToString(Inv) + "' upper='" + (maxLimit / 1000.0).ToString(Inv) + "' effort='" + effort.ToString(Inv) + "' velocity='" + (maxSpeed / 1000.0).ToString(Inv) + "'/>\n" +
+                "        <dynamics damping='" + damping.ToString(Inv) + "' friction='" + friction.ToString(Inv) + "'/>\n" +
                 "    </joint>\n";
         }
 
@@ -527,7 +529,7 @@ namespace ZALDETOR
             return "    <joint name='" + name + "' type='fixed'>\n" +
                 "        <parent link='" + parent + "'/>\n" +
                 "        <child link='" + child + "'/>\n" +
-                "        <origin xyz='" + (xyz.X / 1000.0).ToString() + " " + (xyz.Y / 1000.0).ToString() + " " + (xyz.Z / 1000.0).ToString() + "' rpy = '" + CAShelper.Deg2Rad(wpr.X) + " " + CAShelper.Deg2Rad(wpr.Y) + " " + CAShelper.Deg2Rad(wpr.Z) + "'/>\n" +
+                "        <origin xyz='" + (xyz.X / 1000.0).ToString(Inv) + " " + (xyz.Y / 1000.0).ToString(Inv) + " " + (xyz.Z / 1000.0).ToString(Inv) + "' rpy = '" + CAShelper.Deg2Rad(wpr.X).ToString(Inv) + " " + CAShelper.Deg2Rad(wpr.Y).ToString(Inv) + " " + CAShelper.Deg2Rad(wpr.Z).ToString(Inv) + "'/>\n" +
                 "    </joint>\n";
         }
 
@@ -542,7 +544,7 @@ namespace ZALDETOR
                 int start = urdf.IndexOf("<maxPayload>", 0) + "<maxPayload>".Length;
 
                 int end = urdf.IndexOf("</maxPayload>", start);
-                return Convert.ToDouble(urdf.Substring(start, end - start));
+                return Convert.ToDouble(urdf.Substring(start, end - start), Inv);
             }
 
             return defaultValue;
@@ -558,11 +560,13 @@ namespace ZALDETOR
                 int start = urdf.IndexOf("<maxExtension>", 0) + "<maxExtension>".Length;
 
                 int end = urdf.IndexOf("</maxExtension>", start);
-                return Convert.ToDouble(urdf.Substring(start, end - start));
+                return Convert.ToDouble(urdf.Substring(start, end - start), Inv);
             }
 
             return defaultValue;
         }
+
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         protected string m_name;
         protected double m_maxPayload;
