@@ -1462,7 +1462,7 @@ namespace ZALDETOR
                     xml += indentation + "      <geometry>\n";
                     foreach (Vector3 point in points)
                     {
-                        xml += indentation + "        " + (point / 1000.0).ToString() + "\n";
+                        xml += indentation + "        " + string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", point.X / 1000.0, point.Y / 1000.0, point.Z / 1000.0) + "\n";
                     }
                     xml += indentation + "      </geometry>\n";
 

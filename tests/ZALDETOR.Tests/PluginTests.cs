@@ -254,9 +254,11 @@ namespace ZALDETOR.Tests
             Assert.Equal("1.2", scene.Element("robot").Element("maxExtension").Value);
             Assert.Equal("ZR-6", scene.Element("robot").Element("urdf").Element("robot").Attribute("name").Value);
             Assert.Equal(6, scene.Element("robot").Element("joints").Elements("joint").Count());
+            Assert.Equal("0.15 0.05 0.05", scene.Element("robot").Element("tools").Element("tool").Element("geometry").Value.Trim().Split('\n').Last().Trim());
             Assert.Equal("0.1", scene.Element("sensor").Element("T_R").Value);
             Assert.Equal("Safetyspace", scene.Element("monitoringVolume").Element("mode").Value);
             Assert.Equal(8, scene.Element("monitoringVolume").Element("points").Value.Split('\n').Count(l => l.Trim().Length > 0));
+            Assert.DoesNotContain(",", scene.Element("monitoringVolume").Element("points").Value);
         }
 
         [Fact]

@@ -389,7 +389,7 @@ namespace ZALDETOR
       content += indentation + "  <points>\n";
       foreach (var point in pointsOfVolumeInMetres)
       {
-        content += indentation + "    " + (point / 1000).ToString() + "\n";
+        content += indentation + "    " + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1} {2}", point.X / 1000, point.Y / 1000, point.Z / 1000) + "\n";
       }
       content += indentation + "  </points>\n";
       content += indentation + "</monitoringVolume>\n";
