@@ -2,7 +2,7 @@
  * zaldetor-ssm.c - STAND-IN for the maker's native library zaldetor-ssm.dll,
  * which is not available here.
  *
- * This is a plain model written from the C# callers (src/SSMPlugin/SsmCSide.cs
+ * This is a plain model written from the C# callers (src/SsmCSide.cs
  * and SsmTypes.cs), not the maker's algorithm. Everything is computed from the
  * inputs: robots are kept by id; the safety radius is
  *   reach + tool extent + (v_human + fastest |joint velocity| * reach) * T_R + C + Z_S;
