@@ -91,67 +91,67 @@ namespace ZALDETOR
     {
       RemoveDeprecatedProperties();
       // properties
-      IProperty<string> name = Component.GetProperty("Name") as IProperty<string>;
-      m_name = name.Value;
-      name.PropertyChanged += OnSensorPropertyChanged;
+      IProperty<string> propertyName = Component.GetProperty("Name") as IProperty<string>;
+      m_name = propertyName.Value;
+      propertyName.PropertyChanged += OnSensorPropertyChanged;
 
-      IComponentProperty isSensor = Component.GetProperty(CASdefines.isSensor) as IComponentProperty;
-      if (isSensor == null)
+      IComponentProperty propertyIsSensor = Component.GetProperty(CASdefines.isSensor) as IComponentProperty;
+      if (propertyIsSensor == null)
       {
-        isSensor = Component.CreateProperty(typeof(Boolean), PropertyConstraintType.None, CASdefines.isSensor) as IComponentProperty;
-        isSensor.Value = true;
+        propertyIsSensor = Component.CreateProperty(typeof(Boolean), PropertyConstraintType.None, CASdefines.isSensor) as IComponentProperty;
+        propertyIsSensor.Value = true;
       }
-      isSensor.IsPersistent = true;
-      isSensor.IsVisible = false;
-      isSensor.IsEditableDuringSimulation = false;
-      isSensor.IsEditableWhenConnected = false;
-      isSensor.IsEditableWhenDisconnected = false;
+      propertyIsSensor.IsPersistent = true;
+      propertyIsSensor.IsVisible = false;
+      propertyIsSensor.IsEditableDuringSimulation = false;
+      propertyIsSensor.IsEditableWhenConnected = false;
+      propertyIsSensor.IsEditableWhenDisconnected = false;
 
-      IProperty<double> IC = Component.GetProperty(CASdefines.sensorC) as IProperty<double>;
-      if (IC == null)
+      IProperty<double> propertyC = Component.GetProperty(CASdefines.sensorC) as IProperty<double>;
+      if (propertyC == null)
       {
-        IC = Component.CreateProperty(typeof(double), PropertyConstraintType.MinMax, CASdefines.sensorC) as IProperty<double>;
-        IC.IsPersistent = true;
+        propertyC = Component.CreateProperty(typeof(double), PropertyConstraintType.MinMax, CASdefines.sensorC) as IProperty<double>;
+        propertyC.IsPersistent = true;
       }
-      IC.SetQuantity("Distance");
-      IC.AllowedMinimum = 0.0;
-      IC.AllowedMaximum = 10000.0;
-      IC.SetUnitMagnitude(1.0);
-      IC.PropertyChanged += OnSensorPropertyChanged;
-      IC.IsEditableWhenConnected = true;
-      IC.IsEditableWhenDisconnected = true;
+      propertyC.SetQuantity("Distance");
+      propertyC.AllowedMinimum = 0.0;
+      propertyC.AllowedMaximum = 10000.0;
+      propertyC.SetUnitMagnitude(1.0);
+      propertyC.PropertyChanged += OnSensorPropertyChanged;
+      propertyC.IsEditableWhenConnected = true;
+      propertyC.IsEditableWhenDisconnected = true;
 
-      IProperty<double> IZS = Component.GetProperty(CASdefines.sensorZ_S) as IProperty<double>;
-      if (IZS == null)
+      IProperty<double> propertyZ_S = Component.GetProperty(CASdefines.sensorZ_S) as IProperty<double>;
+      if (propertyZ_S == null)
       {
-        IZS = Component.CreateProperty(typeof(double), PropertyConstraintType.MinMax, CASdefines.sensorZ_S) as IProperty<double>;
-        IZS.IsPersistent = true;
+        propertyZ_S = Component.CreateProperty(typeof(double), PropertyConstraintType.MinMax, CASdefines.sensorZ_S) as IProperty<double>;
+        propertyZ_S.IsPersistent = true;
       }
-      IZS.SetQuantity("Distance");
-      IZS.AllowedMinimum = 0.0;
-      IZS.AllowedMaximum = 10000.0;
-      IZS.SetUnitMagnitude(1.0);
-      IZS.PropertyChanged += OnSensorPropertyChanged;
-      IZS.IsEditableWhenConnected = true;
-      IZS.IsEditableWhenDisconnected = true;
+      propertyZ_S.SetQuantity("Distance");
+      propertyZ_S.AllowedMinimum = 0.0;
+      propertyZ_S.AllowedMaximum = 10000.0;
+      propertyZ_S.SetUnitMagnitude(1.0);
+      propertyZ_S.PropertyChanged += OnSensorPropertyChanged;
+      propertyZ_S.IsEditableWhenConnected = true;
+      propertyZ_S.IsEditableWhenDisconnected = true;
 
-      IProperty<double> ITR = Component.GetProperty(CASdefines.sensorT_R) as IProperty<double>;
-      if (ITR == null)
+      IProperty<double> propertyT_R = Component.GetProperty(CASdefines.sensorT_R) as IProperty<double>;
+      if (propertyT_R == null)
       {
-        ITR = Component.CreateProperty(typeof(double), PropertyConstraintType.MinMax, CASdefines.sensorT_R) as IProperty<double>;
-        ITR.IsPersistent = true;
+        propertyT_R = Component.CreateProperty(typeof(double), PropertyConstraintType.MinMax, CASdefines.sensorT_R) as IProperty<double>;
+        propertyT_R.IsPersistent = true;
       }
-      ITR.SetQuantity("Time");
-      ITR.AllowedMinimum = 0.0;
-      ITR.AllowedMaximum = 10000.0;
-      ITR.SetUnitMagnitude(0.001);
-      ITR.PropertyChanged += OnSensorPropertyChanged;
-      ITR.IsEditableWhenConnected = true;
-      ITR.IsEditableWhenDisconnected = true;
+      propertyT_R.SetQuantity("Time");
+      propertyT_R.AllowedMinimum = 0.0;
+      propertyT_R.AllowedMaximum = 10000.0;
+      propertyT_R.SetUnitMagnitude(0.001);
+      propertyT_R.PropertyChanged += OnSensorPropertyChanged;
+      propertyT_R.IsEditableWhenConnected = true;
+      propertyT_R.IsEditableWhenDisconnected = true;
 
-      IC.Order = 10;
-      IZS.Order = 20;
-      ITR.Order = 30;
+      propertyC.Order = 10;
+      propertyZ_S.Order = 20;
+      propertyT_R.Order = 30;
     }
 
     private void OnSensorPropertyChanged(object sender, PropertyChangedEventArgs e)
