@@ -51,10 +51,10 @@ namespace ZALDETOR.Dialogs {
                 keys = new[] { 33, 66, 100 }.Select(x => new BrakingCharacteristics.Key(100, x, 100)).ToList();
             foreach(var key in keys.OrderBy(x => x.Extension).ThenBy(x => x.Speed).ThenBy(x => x.Payload)) {
                 var view = new StoppingDistances {
-                    CFG = key.Extension,
+                    Extension = key.Extension,
                     Entries = bc.JointData.Select(x => new StoppingDistances.Entry(x.JointName, key, bc)).ToList()
                 };
-                // the view binds to itself in its constructor, before CFG and Entries are set: bind again
+                // the view binds to itself in its constructor, before Extension and Entries are set: bind again
                 view.DataContext = null;
                 view.DataContext = view;
                 BCPanel.Children.Add(view);

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 using VisualComponents.Create3D;
-using static VisualComponents.Create3D.Color;
 
 namespace ZALDETOR.Dialogs {
     /// <summary>
@@ -23,9 +22,9 @@ namespace ZALDETOR.Dialogs {
         }
 
 
-        public int CFG { get; set; }
+        public int Extension { get; set; }
 
-        public string Label => "Extension:\nI = " + (int)(CFG) + "%";
+        public string Label => "Extension:\nI = " + Extension + "%";
 
         public List<Entry> Entries { get; set; } 
 
@@ -46,9 +45,9 @@ namespace ZALDETOR.Dialogs {
                     while(i > 0 && !BC.JointData[i].Enabled)
                         i--;
                     if(i >= 0) {
-                        var sd = BC.JointData[i];
-                        if(sd.StoppingDistances.TryGetValue(Key, out double dist)) {
-                            if(sd.JointType == JointType.RevoluteJoint) { // convert to degrees
+                        var joint = BC.JointData[i];
+                        if(joint.StoppingDistances.TryGetValue(Key, out double dist)) {
+                            if(joint.JointType == JointType.RevoluteJoint) { // convert to degrees
                                 dist = ZALDETOR.CAShelper.Rad2Deg(dist);
                             }
                             return string.Format("{0:0.###}", dist);
@@ -61,12 +60,12 @@ namespace ZALDETOR.Dialogs {
                     while(i > 0 && !BC.JointData[i].Enabled)
                         i--;
                     if(i >= 0) {
-                        var sd = BC.JointData[i];
+                        var joint = BC.JointData[i];
                         var dist = Convert.ToDouble(value);
-                        if(sd.JointType == JointType.RevoluteJoint) { // convert from degrees
+                        if(joint.JointType == JointType.RevoluteJoint) { // convert from degrees
                             dist = ZALDETOR.CAShelper.Deg2Rad(dist);
                         }
-                        sd.StoppingDistances[Key] = dist;
+                        joint.StoppingDistances[Key] = dist;
                     }
                 }
             }

@@ -173,9 +173,4 @@ namespace VisualComponents.Create3D
       return new BoundBox(min, max);
     }
   }
-
-  /// <summary>Named by the project's `using static`; nothing of it is called.</summary>
-  public struct Color
-  {
-  }
 }
