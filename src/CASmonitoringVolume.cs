@@ -36,9 +36,9 @@ namespace ZALDETOR
       propertyMode.AllowedValues.Clear();
       propertyMode.AllowedValues.Add(new PropertyAllowedValue<string>() { Value = CASdefines.monitoringVolumeModeWorkspace });
       propertyMode.AllowedValues.Add(new PropertyAllowedValue<string>() { Value = CASdefines.monitoringVolumeModeSafetyspace });
-      ((IComponentProperty)propertyMode).IsEditableDuringSimulation = false;
-      ((IComponentProperty)propertyMode).IsEditableWhenConnected = true;
-      ((IComponentProperty)propertyMode).IsEditableWhenDisconnected = true;
+      propertyMode.IsEditableDuringSimulation = false;
+      propertyMode.IsEditableWhenConnected = true;
+      propertyMode.IsEditableWhenDisconnected = true;
 
       var propertyState = Component.GetProperty(CASdefines.monitoringVolumeState) as IProperty<int>;
       if (propertyState == null)
@@ -46,11 +46,11 @@ namespace ZALDETOR
         propertyState = Component.CreateProperty(typeof(int), PropertyConstraintType.None, CASdefines.monitoringVolumeState) as IProperty<int>;
         propertyState.IsPersistent = true;
         propertyState.IsVisible = false;
-        propertyState.Value = -1;
+        propertyState.Value = (int)MonitoringState.STATE_UNDEFINED;
       }
-      ((IComponentProperty)propertyState).IsEditableDuringSimulation = false;
-      ((IComponentProperty)propertyState).IsEditableWhenConnected = false;
-      ((IComponentProperty)propertyState).IsEditableWhenDisconnected = false;
+      propertyState.IsEditableDuringSimulation = false;
+      propertyState.IsEditableWhenConnected = false;
+      propertyState.IsEditableWhenDisconnected = false;
 
       var propertyStateAcc = Component.GetProperty(CASdefines.monitoringVolumeStateAccumulated) as IProperty<int>;
       if (propertyStateAcc == null)
@@ -58,11 +58,11 @@ namespace ZALDETOR
         propertyStateAcc = Component.CreateProperty(typeof(int), PropertyConstraintType.None, CASdefines.monitoringVolumeStateAccumulated) as IProperty<int>;
         propertyStateAcc.IsPersistent = true;
         propertyStateAcc.IsVisible = false;
-        propertyStateAcc.Value = -1;
+        propertyStateAcc.Value = (int)MonitoringState.STATE_UNDEFINED;
       }
-      ((IComponentProperty)propertyStateAcc).IsEditableDuringSimulation = false;
-      ((IComponentProperty)propertyStateAcc).IsEditableWhenConnected = false;
-      ((IComponentProperty)propertyStateAcc).IsEditableWhenDisconnected = false;
+      propertyStateAcc.IsEditableDuringSimulation = false;
+      propertyStateAcc.IsEditableWhenConnected = false;
+      propertyStateAcc.IsEditableWhenDisconnected = false;
 
       var propertyShowProjection = Component.GetProperty(CASdefines.monitoringVolumeShowProjection) as IProperty<bool>;
       if (propertyShowProjection == null)
@@ -71,14 +71,14 @@ namespace ZALDETOR
         propertyShowProjection.Value = true;
       }
       propertyShowProjection.IsPersistent = true;
-      ((IComponentProperty)propertyShowProjection).IsEditableDuringSimulation = true;
-      ((IComponentProperty)propertyShowProjection).IsEditableWhenConnected = true;
-      ((IComponentProperty)propertyShowProjection).IsEditableWhenDisconnected = true;
+      propertyShowProjection.IsEditableDuringSimulation = true;
+      propertyShowProjection.IsEditableWhenConnected = true;
+      propertyShowProjection.IsEditableWhenDisconnected = true;
 
       var propertySize = Component.GetProperty(CASdefines.monitoringVolumeSize) as IComponentProperty;
       if (propertySize == null)
       {
-        propertySize = Component.CreateProperty(typeof(VisualComponents.Create3D.Vector3), PropertyConstraintType.None, CASdefines.monitoringVolumeSize) as IComponentProperty;
+        propertySize = Component.CreateProperty(typeof(Vector3), PropertyConstraintType.None, CASdefines.monitoringVolumeSize) as IComponentProperty;
       }
       propertySize.IsPersistent = true;
       propertySize.IsVisible = true;
@@ -86,7 +86,7 @@ namespace ZALDETOR
       var geometryFeature = Component.FindFeature("Volume") as IGeometryFeature;
       if (geometryFeature == null)
       {
-        geometryFeature = (Component as ISimNode).RootFeature.CreateFeature<IGeometryFeature>();
+        geometryFeature = Component.RootFeature.CreateFeature<IGeometryFeature>();
         geometryFeature.SetName("Volume");
         geometryFeature.GetProperty("Pickable").Value = true;
         var lineSet = geometryFeature.Geometry.CreateGeometrySet(GeometrySetType.Lines) as ILineSet;
@@ -110,7 +110,7 @@ namespace ZALDETOR
       Component.TransformationChanged -= OnTransformationChanged;
       Component.TransformationChanged += OnTransformationChanged;
       if (node == null)
-        propertySize.Value = new VisualComponents.Create3D.Vector3(1000, 1000, 1000);
+        propertySize.Value = new Vector3(1000, 1000, 1000);
     }
 
     public ISimComponent Component { get; set; } = null;
@@ -184,7 +184,7 @@ namespace ZALDETOR
       }
     }
 
-    protected bool UpdateGeometry(VisualComponents.Create3D.Vector3 size)
+    protected bool UpdateGeometry(Vector3 size)
     {
       var geometryFeature = Component.FindFeature("Volume") as IGeometryFeature;
       if ((geometryFeature != null) && (geometryFeature.Geometry.GeometrySets.Count > 0))
@@ -196,23 +196,23 @@ namespace ZALDETOR
 
           var hsx = size.X/2;
           var hsy = size.Y/2;
-          var hsz = size.Z;
-          lineSet.AddPolyline(new VisualComponents.Create3D.Vector3[] {
-            new VisualComponents.Create3D.Vector3(-hsx, -hsy, 0),
-            new VisualComponents.Create3D.Vector3(-hsx,  hsy, 0),
-            new VisualComponents.Create3D.Vector3( hsx,  hsy, 0),
-            new VisualComponents.Create3D.Vector3( hsx, -hsy, 0),
-            new VisualComponents.Create3D.Vector3(-hsx, -hsy, 0) });
-          lineSet.AddPolyline(new VisualComponents.Create3D.Vector3[] {
-            new VisualComponents.Create3D.Vector3(-hsx, -hsy, hsz),
-            new VisualComponents.Create3D.Vector3(-hsx,  hsy, hsz),
-            new VisualComponents.Create3D.Vector3( hsx,  hsy, hsz),
-            new VisualComponents.Create3D.Vector3( hsx, -hsy, hsz),
-            new VisualComponents.Create3D.Vector3(-hsx, -hsy, hsz) });
-          lineSet.AddLine(new VisualComponents.Create3D.Vector3(-hsx, -hsy, 0), new VisualComponents.Create3D.Vector3(-hsx,-hsy, hsz));
-          lineSet.AddLine(new VisualComponents.Create3D.Vector3(-hsx,  hsy, 0), new VisualComponents.Create3D.Vector3(-hsx, hsy, hsz));
-          lineSet.AddLine(new VisualComponents.Create3D.Vector3( hsx,  hsy, 0), new VisualComponents.Create3D.Vector3( hsx, hsy, hsz));
-          lineSet.AddLine(new VisualComponents.Create3D.Vector3( hsx, -hsy, 0), new VisualComponents.Create3D.Vector3( hsx,-hsy, hsz));
+          var height = size.Z;
+          lineSet.AddPolyline(new Vector3[] {
+            new Vector3(-hsx, -hsy, 0),
+            new Vector3(-hsx,  hsy, 0),
+            new Vector3( hsx,  hsy, 0),
+            new Vector3( hsx, -hsy, 0),
+            new Vector3(-hsx, -hsy, 0) });
+          lineSet.AddPolyline(new Vector3[] {
+            new Vector3(-hsx, -hsy, height),
+            new Vector3(-hsx,  hsy, height),
+            new Vector3( hsx,  hsy, height),
+            new Vector3( hsx, -hsy, height),
+            new Vector3(-hsx, -hsy, height) });
+          lineSet.AddLine(new Vector3(-hsx, -hsy, 0), new Vector3(-hsx,-hsy, height));
+          lineSet.AddLine(new Vector3(-hsx,  hsy, 0), new Vector3(-hsx, hsy, height));
+          lineSet.AddLine(new Vector3( hsx,  hsy, 0), new Vector3( hsx, hsy, height));
+          lineSet.AddLine(new Vector3( hsx, -hsy, 0), new Vector3( hsx,-hsy, height));
 
           geometryFeature.Rebuild();
           UpdateProjections();
@@ -222,7 +222,7 @@ namespace ZALDETOR
       return false;
     }
 
-    protected bool UpdateGeometry(VisualComponents.Create3D.Vector3[] points)
+    protected bool UpdateGeometry(Vector3[] points)
     {
       var geometryFeature = Component.FindFeature("Volume") as IGeometryFeature;
       if ((geometryFeature != null) && (geometryFeature.Geometry.GeometrySets.Count > 0))
@@ -236,7 +236,7 @@ namespace ZALDETOR
           {
             for (int i=0;i<points.Length;i+=3)
             {
-              lineSet.AddPolyline(new VisualComponents.Create3D.Vector3[] {
+              lineSet.AddPolyline(new Vector3[] {
                 points[i+0],
                 points[i+1],
                 points[i+2],
@@ -336,7 +336,7 @@ namespace ZALDETOR
     {
       if (e.PropertyName != "Value")
         return;
-      var propertyVector3 = sender as IProperty<VisualComponents.Create3D.Vector3>;
+      var propertyVector3 = sender as IProperty<Vector3>;
       if (propertyVector3 != null)
         UpdateGeometry(propertyVector3.Value);
     }
@@ -379,15 +379,14 @@ namespace ZALDETOR
 
     public string ToXml(string indentation = "")
     {
-      var propertyModeControl = Component.GetProperty(CASdefines.monitoringVolumeModeControl);
-      var pointsOfVolumeInMetres = GetPointsInWorld();
+      var pointsInWorld = GetPointsInWorld();
 
       string content = "";
       content += indentation + "<monitoringVolume>\n";
       content += indentation + "  <name>" + System.Security.SecurityElement.Escape(Component.Name) + "</name>\n";
       content += indentation + "  <mode>" + ModeString + "</mode>\n";
       content += indentation + "  <points>\n";
-      foreach (var point in pointsOfVolumeInMetres)
+      foreach (var point in pointsInWorld)
       {
         content += indentation + "    " + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1} {2}", point.X / 1000, point.Y / 1000, point.Z / 1000) + "\n";
       }
@@ -417,7 +416,7 @@ namespace ZALDETOR
       var extrudeFeature = Component.FindFeature(zaldetor.Parent.Name) as IExtrudeFeature;
       if (extrudeFeature == null)
       {
-        extrudeFeature = (Component as ISimNode).RootFeature.CreateFeature<IExtrudeFeature>();
+        extrudeFeature = Component.RootFeature.CreateFeature<IExtrudeFeature>();
         extrudeFeature.Name = zaldetor.Parent.Name;
         extrudeFeature.TransformationInReference = new Matrix( 1, 0, 0, 0,
                                                                0, 1, 0, 0,
