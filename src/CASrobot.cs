@@ -89,7 +89,7 @@ namespace ZALDETOR
         {
             get
             {
-                return ((IServoController)m_component.GetRobot().RobotController).Joints;
+                return m_component.GetRobot().RobotController.Joints;
             }
         }
 
@@ -165,7 +165,7 @@ namespace ZALDETOR
 
         public string CreateURDF()
         {
-            return URDF.Create(RobotType, m_component as ISimNode, MaxPayload, MaxExtension, 0);
+            return URDF.Create(RobotType, m_component, MaxPayload, MaxExtension, 0);
         }
         protected void RemoveDeprecatedProperties()
         {
@@ -187,7 +187,7 @@ namespace ZALDETOR
 
             // get name property
             IProperty<string> propertyName = m_component.GetProperty("Name") as IProperty<string>;
-            (propertyName as INotifyPropertyChanged).PropertyChanged += NamePropertyChanged;
+            propertyName.PropertyChanged += NamePropertyChanged;
             m_name = propertyName.Value;
 
             // safety enabled property
@@ -197,7 +197,7 @@ namespace ZALDETOR
                 propertySSM = m_component.CreateProperty(typeof(bool), PropertyConstraintType.None, CASdefines.ssmActive) as IProperty<bool>;
                 propertySSM.IsPersistent = true;
             }
-            (propertySSM as INotifyPropertyChanged).PropertyChanged += SsmActivePropertyChanged;
+            propertySSM.PropertyChanged += SsmActivePropertyChanged;
 
             // urdf property
             if (m_urdf == null)
@@ -253,9 +253,9 @@ namespace ZALDETOR
                 propertyShowCollisionVolume.Value = false;
                 propertyShowCollisionVolume.IsPersistent = true;
             }
-            (propertyShowCollisionVolume as INotifyPropertyChanged).PropertyChanged += ShowCollisionVolumePropertyChanged;
-            (propertyShowCollisionVolume as IComponentProperty).IsEditableWhenConnected = propertySSM.Value;
-            (propertyShowCollisionVolume as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value;
+            propertyShowCollisionVolume.PropertyChanged += ShowCollisionVolumePropertyChanged;
+            propertyShowCollisionVolume.IsEditableWhenConnected = propertySSM.Value;
+            propertyShowCollisionVolume.IsEditableWhenDisconnected = propertySSM.Value;
 
             // show current safety volume property
             IProperty<bool> propertyShowCurrentSafetyVolume = m_component.GetProperty(CASdefines.showCurrentSafetyVolume) as IProperty<bool>;
@@ -265,9 +265,9 @@ namespace ZALDETOR
                 propertyShowCurrentSafetyVolume.Value = false;
                 propertyShowCurrentSafetyVolume.IsPersistent = true;
             }
-            (propertyShowCurrentSafetyVolume as INotifyPropertyChanged).PropertyChanged += ShowSafetyVolumePropertyChanged;
-            (propertyShowCurrentSafetyVolume as IComponentProperty).IsEditableWhenConnected = propertySSM.Value;
-            (propertyShowCurrentSafetyVolume as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value;
+            propertyShowCurrentSafetyVolume.PropertyChanged += ShowSafetyVolumePropertyChanged;
+            propertyShowCurrentSafetyVolume.IsEditableWhenConnected = propertySSM.Value;
+            propertyShowCurrentSafetyVolume.IsEditableWhenDisconnected = propertySSM.Value;
 
             // show current safety area property
             IProperty<bool> propertyShowCurrentSafetyArea = m_component.GetProperty(CASdefines.showCurrentSafetyArea) as IProperty<bool>;
@@ -277,9 +277,9 @@ namespace ZALDETOR
                 propertyShowCurrentSafetyArea.Value = true;
                 propertyShowCurrentSafetyArea.IsPersistent = true;
             }
-            (propertyShowCurrentSafetyArea as INotifyPropertyChanged).PropertyChanged += ShowSafetyContourPropertyChanged;
-            (propertyShowCurrentSafetyArea as IComponentProperty).IsEditableWhenConnected = propertySSM.Value;
-            (propertyShowCurrentSafetyArea as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value;
+            propertyShowCurrentSafetyArea.PropertyChanged += ShowSafetyContourPropertyChanged;
+            propertyShowCurrentSafetyArea.IsEditableWhenConnected = propertySSM.Value;
+            propertyShowCurrentSafetyArea.IsEditableWhenDisconnected = propertySSM.Value;
 
             // show accumulated safety area property
             IProperty<bool> propertyShowAccumulatedSafetyArea = m_component.GetProperty(CASdefines.showAccumulatedSafetyArea) as IProperty<bool>;
@@ -289,9 +289,9 @@ namespace ZALDETOR
                 propertyShowAccumulatedSafetyArea.Value = true;
                 propertyShowAccumulatedSafetyArea.IsPersistent = true;
             }
-            (propertyShowAccumulatedSafetyArea as INotifyPropertyChanged).PropertyChanged += ShowAccumulatedSafetyContourPropertyChanged;
-            (propertyShowAccumulatedSafetyArea as IComponentProperty).IsEditableWhenConnected = propertySSM.Value;
-            (propertyShowAccumulatedSafetyArea as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value;
+            propertyShowAccumulatedSafetyArea.PropertyChanged += ShowAccumulatedSafetyContourPropertyChanged;
+            propertyShowAccumulatedSafetyArea.IsEditableWhenConnected = propertySSM.Value;
+            propertyShowAccumulatedSafetyArea.IsEditableWhenDisconnected = propertySSM.Value;
 
             // sensor name property
             IProperty<string> propertySensorName = m_component.GetProperty(CASdefines.sensorName) as IProperty<string>;
@@ -300,9 +300,9 @@ namespace ZALDETOR
                 propertySensorName = m_component.CreateProperty(typeof(string), PropertyConstraintType.List, CASdefines.sensorName) as IProperty<string>;
                 propertySensorName.IsPersistent = true;
             }
-            (propertySensorName as INotifyPropertyChanged).PropertyChanged += OnSensorPropertyChanged;
-            (propertySensorName as IComponentProperty).IsEditableWhenConnected = propertySSM.Value;
-            (propertySensorName as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value;
+            propertySensorName.PropertyChanged += OnSensorPropertyChanged;
+            propertySensorName.IsEditableWhenConnected = propertySSM.Value;
+            propertySensorName.IsEditableWhenDisconnected = propertySSM.Value;
 
             // sensor C property
             IProperty<double> propertySensorC = m_component.GetProperty(CASdefines.sensorC) as IProperty<double>;
@@ -315,9 +315,9 @@ namespace ZALDETOR
             propertySensorC.AllowedMinimum = 0;
             propertySensorC.AllowedMaximum = 10000;
             propertySensorC.SetUnitMagnitude(1);
-            (propertySensorC as INotifyPropertyChanged).PropertyChanged += OnSensorPropertyChanged;
-            (propertySensorC as IComponentProperty).IsEditableWhenConnected = propertySSM.Value;
-            (propertySensorC as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value;
+            propertySensorC.PropertyChanged += OnSensorPropertyChanged;
+            propertySensorC.IsEditableWhenConnected = propertySSM.Value;
+            propertySensorC.IsEditableWhenDisconnected = propertySSM.Value;
 
             // sensor Z_S property
             IProperty<double> propertySensorZ_S = m_component.GetProperty(CASdefines.sensorZ_S) as IProperty<double>;
@@ -330,9 +330,9 @@ namespace ZALDETOR
             propertySensorZ_S.AllowedMinimum = 0;
             propertySensorZ_S.AllowedMaximum = 10000;
             propertySensorZ_S.SetUnitMagnitude(1);
-            (propertySensorZ_S as INotifyPropertyChanged).PropertyChanged += OnSensorPropertyChanged;
-            (propertySensorZ_S as IComponentProperty).IsEditableWhenConnected = propertySSM.Value;
-            (propertySensorZ_S as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value;
+            propertySensorZ_S.PropertyChanged += OnSensorPropertyChanged;
+            propertySensorZ_S.IsEditableWhenConnected = propertySSM.Value;
+            propertySensorZ_S.IsEditableWhenDisconnected = propertySSM.Value;
 
             // sensor T_R property
             IProperty<double> propertySensorT_R = m_component.GetProperty(CASdefines.sensorT_R) as IProperty<double>;
@@ -345,9 +345,9 @@ namespace ZALDETOR
             propertySensorT_R.AllowedMinimum = 0;
             propertySensorT_R.AllowedMaximum = 10000;
             propertySensorT_R.SetUnitMagnitude(0.001);
-            (propertySensorT_R as INotifyPropertyChanged).PropertyChanged += OnSensorPropertyChanged;
-            (propertySensorT_R as IComponentProperty).IsEditableWhenConnected = propertySSM.Value;
-            (propertySensorT_R as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value;
+            propertySensorT_R.PropertyChanged += OnSensorPropertyChanged;
+            propertySensorT_R.IsEditableWhenConnected = propertySSM.Value;
+            propertySensorT_R.IsEditableWhenDisconnected = propertySSM.Value;
 
             // payload auto property
             IProperty<bool> propertyPayloadAuto = m_component.GetProperty(CASdefines.payloadAuto) as IProperty<bool>;
@@ -357,15 +357,15 @@ namespace ZALDETOR
                 propertyPayloadAuto.Value = false;
                 propertyPayloadAuto.IsPersistent = true;
             }
-            (propertyPayloadAuto as INotifyPropertyChanged).PropertyChanged += PayloadPropertyChanged;
-            (propertyPayloadAuto as IComponentProperty).IsEditableWhenConnected = propertySSM.Value;
-            (propertyPayloadAuto as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value;
+            propertyPayloadAuto.PropertyChanged += PayloadPropertyChanged;
+            propertyPayloadAuto.IsEditableWhenConnected = propertySSM.Value;
+            propertyPayloadAuto.IsEditableWhenDisconnected = propertySSM.Value;
             if (!SSM.LicenseValid())
             {
                 propertyPayloadAuto.Value = false;
-                (propertyPayloadAuto as IComponentProperty).IsEditableWhenConnected = false;
-                (propertyPayloadAuto as IComponentProperty).IsEditableWhenDisconnected = false;
-                (propertyPayloadAuto as IComponentProperty).IsEditableDuringSimulation = false;
+                propertyPayloadAuto.IsEditableWhenConnected = false;
+                propertyPayloadAuto.IsEditableWhenDisconnected = false;
+                propertyPayloadAuto.IsEditableDuringSimulation = false;
             }
 
             // payload property
@@ -379,18 +379,18 @@ namespace ZALDETOR
             propertyPayload.AllowedMinimum = 0;
             propertyPayload.AllowedMaximum = MaxPayload * 1000.0; // kg to g
             propertyPayload.SetUnitMagnitude(1000);
-            (propertyPayload as INotifyPropertyChanged).PropertyChanged += PayloadPropertyChanged;
-            (propertyPayload as IComponentProperty).IsEditableWhenConnected = propertySSM.Value && !propertyPayloadAuto.Value;
-            (propertyPayload as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value && !propertyPayloadAuto.Value;
+            propertyPayload.PropertyChanged += PayloadPropertyChanged;
+            propertyPayload.IsEditableWhenConnected = propertySSM.Value && !propertyPayloadAuto.Value;
+            propertyPayload.IsEditableWhenDisconnected = propertySSM.Value && !propertyPayloadAuto.Value;
             if (propertyPayloadAuto.Value)
             {
                 propertyPayload.Value = CalculatePayload();
             }
             if (!SSM.LicenseValid())
             {
-                (propertyPayload as IComponentProperty).IsEditableWhenConnected = false;
-                (propertyPayload as IComponentProperty).IsEditableWhenDisconnected = false;
-                (propertyPayload as IComponentProperty).IsEditableDuringSimulation = false;
+                propertyPayload.IsEditableWhenConnected = false;
+                propertyPayload.IsEditableWhenDisconnected = false;
+                propertyPayload.IsEditableDuringSimulation = false;
             }
 
             // clear accumulated safety area property
@@ -401,8 +401,8 @@ namespace ZALDETOR
                 propertyClearCSA.IsPersistent = false;
             }
             propertyClearCSA.OnClick += ClearAccumulatedSafetyAreaButtonOnClick;
-            (propertyClearCSA as IComponentProperty).IsEditableWhenConnected = propertySSM.Value;
-            (propertyClearCSA as IComponentProperty).IsEditableWhenDisconnected = propertySSM.Value;
+            propertyClearCSA.IsEditableWhenConnected = propertySSM.Value;
+            propertyClearCSA.IsEditableWhenDisconnected = propertySSM.Value;
 
             // edit button property
             IButtonProperty propertyEdit = m_component.GetProperty(CASdefines.editButton) as IButtonProperty;
@@ -412,9 +412,9 @@ namespace ZALDETOR
                 propertyEdit.IsPersistent = false;
             }
             propertyEdit.OnClick += EditURDF;
-            (propertyEdit as IComponentProperty).IsEditableWhenDisconnected = true;
-            (propertyEdit as IComponentProperty).IsEditableWhenConnected = true;
-            (propertyEdit as IComponentProperty).IsEditableDuringSimulation = true;
+            propertyEdit.IsEditableWhenDisconnected = true;
+            propertyEdit.IsEditableWhenConnected = true;
+            propertyEdit.IsEditableDuringSimulation = true;
 
             // set order of properties
             propertySSM.Order = 10;
@@ -512,7 +512,7 @@ namespace ZALDETOR
             // find or create root node
             ISimNode zaldetorRoot = m_component.FindNode("ZALDETOR");
             if (zaldetorRoot == null)
-                zaldetorRoot = (m_component as ISimNode).AddChild("ZALDETOR", false);
+                zaldetorRoot = m_component.AddChild("ZALDETOR", false);
 
             // update safety area projections when the projection plane changes
             zaldetorRoot.TransformationChanged += ProjectionPlaneChanged;
@@ -747,7 +747,7 @@ namespace ZALDETOR
                     propertyPayload.IsEditableWhenDisconnected = SSMActive && !(property as IProperty<bool>).Value;
                     if ((property as IProperty<bool>).Value)
                     {
-                        ((IProperty)propertyPayload).Value = CalculatePayload();
+                        propertyPayload.Value = CalculatePayload();
                     }
                     if (!SSM.LicenseValid())
                     {
@@ -961,7 +961,7 @@ namespace ZALDETOR
                 return false;
 
             // get current values for joints
-            IList<IJoint> joints = ((IServoController)m_component.GetRobot().RobotController).Joints;
+            IList<IJoint> joints = m_component.GetRobot().RobotController.Joints;
             if (joints != null)
             {
                 // calculate time delta
@@ -1274,15 +1274,13 @@ namespace ZALDETOR
         protected static double GetMass(ISimComponent node, bool create)
         {
             // try to read value of mass property
-            IProperty<double> m = null;
-            if (m == null)
-                m = node.GetProperty(CASdefines.mass) as IProperty<double>;
-            if (m == null)
-                m = node.GetProperty("mass") as IProperty<double>;
-            if (m == null)
-                m = node.GetProperty("Mass") as IProperty<double>;
-            if (m != null)
-                return m.Value;
+            IProperty<double> propertyMass = node.GetProperty(CASdefines.mass) as IProperty<double>;
+            if (propertyMass == null)
+                propertyMass = node.GetProperty("mass") as IProperty<double>;
+            if (propertyMass == null)
+                propertyMass = node.GetProperty("Mass") as IProperty<double>;
+            if (propertyMass != null)
+                return propertyMass.Value;
 
             // mass property not found, create a new one
             if (create)
@@ -1305,15 +1303,15 @@ namespace ZALDETOR
                 // create a new property for the mass
                 try
                 {
-                    IProperty<double> m = node.CreateProperty(typeof(double), PropertyConstraintType.None, CASdefines.mass) as IProperty<double>;
-                    m.SetQuantity("Mass");
-                    m.AllowedMinimum = 0.0;
-                    m.AllowedMaximum = 1000000.0;
-                    m.SetUnitMagnitude(1000.0);
-                    m.IsPersistent = true;
-                    m.Value = value;
-                    (m as IComponentProperty).IsEditableWhenConnected = true;
-                    (m as IComponentProperty).IsEditableWhenDisconnected = true;
+                    IProperty<double> propertyMass = node.CreateProperty(typeof(double), PropertyConstraintType.None, CASdefines.mass) as IProperty<double>;
+                    propertyMass.SetQuantity("Mass");
+                    propertyMass.AllowedMinimum = 0.0;
+                    propertyMass.AllowedMaximum = 1000000.0;
+                    propertyMass.SetUnitMagnitude(1000.0);
+                    propertyMass.IsPersistent = true;
+                    propertyMass.Value = value;
+                    propertyMass.IsEditableWhenConnected = true;
+                    propertyMass.IsEditableWhenDisconnected = true;
                 }
                 catch(Exception ex)
                 {
