@@ -24,7 +24,7 @@ namespace ZALDETOR.Ribbon
 
         public string UnitSuffix
         {
-            get { return $""; }
+            get { return ""; }
         }
 
         public object Text
